@@ -1,0 +1,9 @@
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+namespace MelviLin.service {
+    internal interface IWindowsService {
+        void StartService(string[] args);
+        void StopService();
+    }
+}
