@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Linq;
 using log4net;
 using System.Xml;
+using MelviLin.utils;
 
 namespace MelviLin
 {

@@ -6,6 +6,9 @@ using System.Reflection;
 using MelviLin.service;
 using System.ServiceProcess;
 
+// log4net reads its settings from the log4net section of MelviLin.exe.config.
+[assembly: log4net.Config.XmlConfigurator]
+
 namespace MelviLin
 {
     class Program

@@ -10,6 +10,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Net;
 using System.Net.Security;
 using log4net;
+using MelviLin.utils;
 
 
 namespace MelviLin.api

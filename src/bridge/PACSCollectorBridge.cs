@@ -5,7 +5,6 @@ using MelviLin.ipaas.models.bridge;
 using RestSharp;
 using Newtonsoft.Json;
 using MelviLin.models.events;
-using MelviLin.utils.extensions;
 using System.Configuration;
 using System.Text;
 using System.Net;
@@ -54,6 +53,19 @@ namespace MelviLin.bridge
 
         public List<Reader> GetReaders()
         {
+            return GetReaders(false);
+        }
+
+        public List<Reader> GetDeletedReaders() {
+            return GetReaders(true);
+        }
+
+        /// <summary>
+        /// One call with includeAll=true lists every reader; the status "Deleted" tells the two
+        /// lists apart.
+        /// </summary>
+        private List<Reader> GetReaders(bool deleted)
+        {
             RestRequest request = CreateRestRequest(getReadersUri, Method.GET);
 
             IRestResponse<ReaderList> response = client.Execute<ReaderList>(request);
@@ -69,15 +81,11 @@ namespace MelviLin.bridge
                 return null;
             }
 
-            return response.Data.readerList.FindAll(reader => reader.status != "Deleted")
+            return response.Data.readerList.FindAll(reader => (reader.status == "Deleted") == deleted)
               .Select(reader => new Reader{
                   id = reader.deviceUid,
                   description = reader.description
                 }).ToList();
-        }
-
-        public List<Reader> GetDeletedReaders() {
-            return Enumerable.Empty<Reader>().ToList();
         }
 
         public PacsConfig GetConfig()

@@ -12,9 +12,7 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using MelviLin.ipaas.models.bridge;
-using MelviLin.events;
 using System.Security.Cryptography;
-using MelviLin.ipaas.models.agent;
 using MelviLin.models.events;
 using MelviLin.workers;
 using Newtonsoft.Json;
@@ -211,7 +209,15 @@ namespace MelviLin.service
             //break sleep loop if stop has been requested
             for (int i = 0; i < secs; i++)
             {
-                Thread.Sleep(1000);
+                // The stop's interrupt ends the pause here: the worker's catch blocks sleep too,
+                // and an exception thrown from one of them would end the process.
+                try
+                {
+                    Thread.Sleep(1000);
+                }
+                catch (ThreadInterruptedException)
+                {
+                }
                 if (stopRequested)
                 {
                     break;

@@ -9,13 +9,11 @@ using MelviLin.api;
 using MelviLin.models.events;
 
 
-using MelviLin.config;
 using MelviLin.tasks;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using MelviLin.dal;
-using MelviLin.extensions;
 using MelviLin.models.ipaas;
 
 namespace MelviLin.workers
@@ -99,8 +97,13 @@ namespace MelviLin.workers
             ThreadPool.SetMinThreads(Math.Min(10, x), Math.Min(10, y));
         }
 
+        /// <summary>
+        /// Tears the broker down as Stop does: its loop ends and its tasks are destroyed. Safe to
+        /// call more than once.
+        /// </summary>
         public void Destory()
         {
+            Stop();
         }
 
 
@@ -227,13 +230,13 @@ namespace MelviLin.workers
                     Thread.Sleep(10000);
 
                     // ensure threads are still running
-                    if (
-                        (!stopped && !runner.isActive())
+                    if (!stopped && (
+                        !runner.isActive()
                         || !heartbeat.isActive()
                         || !itsmEvents.isActive()
                         || !safetyEvents.isActive()
                         || !readers.isActive()
-                        )
+                        ))
                     {
                         // All tasks are torn down before the throw so nothing keeps sending after
                         // the broker gives up.

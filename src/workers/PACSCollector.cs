@@ -11,6 +11,7 @@ using bridgeModels = MelviLin.ipaas.models.bridge;
 using System;
 using System.Linq;
 using MelviLin.bridge;
+using MelviLin.enums;
 
 namespace MelviLin.workers
 {
