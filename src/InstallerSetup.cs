@@ -53,10 +53,12 @@ namespace MelviLin
 
         private void StartService(Object sender, InstallEventArgs e)
         {
-            ServiceController controller = new ServiceController(SERVICENAME);
-            // Runs on Committed, so the service starts only after the whole install transaction
-            // succeeded.
-            controller.Start();
+            using (ServiceController controller = new ServiceController(SERVICENAME))
+            {
+                // Runs on Committed, so the service starts only after the whole install transaction
+                // succeeded.
+                controller.Start();
+            }
         }
 
         private void StopService()
@@ -219,12 +221,13 @@ namespace MelviLin
             string PROXY_DOMAIN = ClearSmartQuotes(Context.Parameters["PROXY_DOMAIN"]);
             string PROXY_PASSWORD = ClearSmartQuotes(Context.Parameters["PROXY_PASSWORD"]);
 
-            // On reinstall the service is only stopped and its registration is left alone; the
-            // installers are added only for a new service, so the Committed start also happens
-            // only then.
+            // On reinstall the service is stopped and its registration is left alone; the
+            // installers are added only for a new service, so this installer's own Committed
+            // starts it again.
             if (DoesServiceExist())
             {
                 StopService();
+                Committed += new InstallEventHandler(StartService);
             }
             else
             {

@@ -113,7 +113,10 @@ namespace MelviLin.api
                     // includes a labelled test entry, so it can be told apart from a real report.
                     AgentStatus status = new AgentStatus("RUNNING", false);
                     status.AddError(new AgentError("Test", "Test", "Not an error. Running validation"));
-                    this.SendHeartbeat(status);
+                    if (!this.SendHeartbeat(status))
+                    {
+                        throw new Exception("Failed to send the validation heartbeat.");
+                    }
                     log.Info("-- Status OK");
 
                     log.Info("\n*** IPAAS VALIDATION DONE ***\n\n");

@@ -30,7 +30,7 @@ namespace MelviLin.bridge
         public PACSCollectorBridge(String pacsConnectorServerName, bool allowNonSecureConnections, int pacsTimeout)
         {
             System.Net.ServicePointManager.DefaultConnectionLimit = 50;
-            if (System.Environment.UserInteractive || allowNonSecureConnections)
+            if (allowNonSecureConnections)
             {
                 log.Warn("Running in mode that allows unsigned SSL certificates");
                 System.Net.ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => { return true; };

@@ -131,6 +131,11 @@ namespace MelviLin.service
                             throw new IOException("Attempting to recover unhealthy state...");
                         }
                     }
+                    else
+                    {
+                        // Only unhealthy checks in a row count.
+                        notHealthyCount = 0;
+                    }
 
                     //State 2b: Running -- Check for collector errors
                     if (!stopRequested && !dontsend)

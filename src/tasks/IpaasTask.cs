@@ -72,7 +72,7 @@ namespace MelviLin.tasks
             }
             catch (Exception e)
             {
-                Console.WriteLine(e.ToString());
+                log.Error("Error on " + name + " task", e);
             }
         }
 
@@ -84,7 +84,7 @@ namespace MelviLin.tasks
 
         public void Destory()
         {
-            recurringTask.Destory();
+            recurringTask?.Destory();
         }
 
         public static void DestroyAll()

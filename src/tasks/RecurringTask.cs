@@ -48,7 +48,11 @@ namespace MelviLin.tasks
         {
             log.Debug(name + " -> Execute Action Upon Start at " + DateTime.Now.ToString("h:mm:ss tt"));
             _exec();
-            timer.Start();
+            // A task destroyed during its first run stays stopped.
+            if (active)
+            {
+                timer.Start();
+            }
         }
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)

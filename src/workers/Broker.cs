@@ -401,10 +401,10 @@ namespace MelviLin.workers
          */
         private bool ShouldIgnoreEvent(SecurityEvent securityEvent)
         {
-            // there is no filter, so every event is ignored.
+            // there is no filter, so every event is ignored when including and none when excluding.
             if (config.filterEvents == null || config.filterEvents.Count == 0)
             {
-                return true;
+                return !config.excludeEvents;
             }
 
             // Map event fields to list of fields to compare
@@ -494,7 +494,8 @@ namespace MelviLin.workers
         }
 
         /// <summary>
-        /// Sends cached security events in batches of 1000 until a batch comes back short.
+        /// Sends cached security events in batches of 1000 until a batch comes back short or
+        /// removes none.
         /// </summary>
         private void ProcessItsmEvents()
         {
@@ -611,8 +612,9 @@ namespace MelviLin.workers
                             log.Debug("There were no ITSM events to send.");
                         }
 
-                        // keep pulling events until there are no events left in the cache.
-                        securityEvents = records >= 1000 ? dal.GetSecurityEvents(1000) : null;
+                        // keep pulling events until there are no events left in the cache, or until a
+                        // batch removes none (every send failed), which the next run retries.
+                        securityEvents = records >= 1000 && eventsToRemove.Count > 0 ? dal.GetSecurityEvents(1000) : null;
                     }
                 }
             }
@@ -675,6 +677,8 @@ namespace MelviLin.workers
                             else
                             {
                                 log.Error("Failed to send Safety events.");
+                                // The same batch would be read again at once: the next run retries it.
+                                break;
                             }
                         }
                         else

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace MelviLin.Tests
@@ -42,17 +43,21 @@ namespace MelviLin.Tests
         [Fact]
         public void EventsStayCachedWhileTheSendFails()
         {
-            using (var run = new AgentRun(AgentRun.NewConfig(submitFrequency: 2)))
+            using (var run = new AgentRun(AgentRun.NewConfig(submitFrequency: 10)))
             {
                 run.Start();
                 run.WaitForLog("Starting ProcessSafetyEvents", 30);
                 run.StopPlatform();
-                run.Exporter("/api/AccessEvents", new { locations = new[] { Swipe("B1", "Granted", DateTime.Now) } });
+                // A full batch is tried once a run.
+                run.Exporter("/api/AccessEvents", new { locations = Enumerable.Range(0, 1000).Select(i => Swipe("B" + i, "Granted", DateTime.Now)).ToArray() });
+                run.WaitForLog("Number of Safety events to send: 1000", 60);
                 run.WaitForLog("Failed to send Safety events.", 30);
-                Assert.Equal(1, run.Cached("AccessEvents"));
+                Thread.Sleep(5000);
+                Assert.Equal(1, AgentRun.Count(run.Log, "Number of Safety events to send: 1000"));
+                Assert.Equal(1000, run.Cached("AccessEvents"));
 
                 run.StartPlatform();
-                Assert.Equal("B1", (string)run.WaitForMessages(Safety, 1, 30)[0]["locations"].Single()["badgeId"]);
+                Assert.Equal(1000, run.WaitForMessages(Safety, 1, 30)[0]["locations"].Count());
                 run.WaitForCache("AccessEvents", 0, 10);
                 run.Stop();
             }

@@ -65,25 +65,51 @@ namespace MelviLin.Tests
         {
             using (var run = Run(true, "*door*"))
             {
-                run.Exporter("/api/HardwareEvents", new { events = new[] { Alarm("1", "Door Forced Open"), Alarm("2", "Low battery") } });
+                // The event without props is sent too, with a made-up incident ID.
+                run.Exporter("/api/HardwareEvents", new { events = new[] { Alarm("1", "Door Forced Open"), Alarm("2", "Low battery"),
+                    new { deviceUid = "R1", eventText = "Power restored", arrivalTime = DateTime.Now.ToString("s") } } });
 
-                run.WaitForMessages(Itsm, 1, 30);
+                run.WaitForMessages(Itsm, 2, 30);
                 run.WaitForCache("SecurityEvents", 0, 10);
-                Assert.Equal(new[] { "2_R1" }, Incidents(run, Itsm));
+                Assert.Equal(new[] { "Low battery", "Power restored" }, run.Messages(Itsm).Select(message => (string)message["incidentDetails"]["Description"]).OrderBy(text => text));
+                Assert.Contains("2_R1", Incidents(run, Itsm));
+                run.Stop();
+            }
+        }
+
+        [Theory]
+        [InlineData(false, 0)]
+        [InlineData(true, 1)]
+        public void WithoutFilterTheIncludeModeIgnoresEveryEventAndTheExcludeModeNone(bool excludeEvents, int sent)
+        {
+            using (var run = Run(excludeEvents))
+            {
+                run.Exporter("/api/HardwareEvents", new { events = new[] { Alarm("1", "Door Forced Open") } });
+
+                run.WaitForLog("Sent " + sent + " ITSM event(s)", 30);
+                run.WaitForCache("SecurityEvents", 0, 10);
+                Assert.Equal(sent, run.Messages(Itsm).Count);
                 run.Stop();
             }
         }
 
         [Fact]
-        public void WithoutFilterEveryEventIsIgnored()
+        public void AFullBatchThatFailsWaitsForTheNextRun()
         {
-            using (var run = Run(false))
+            var config = AgentRun.NewConfig(submitFrequency: 10);
+            config.security_feed_enabled = true;
+            config.filterEvents = new List<string> { "*" };
+            using (var run = new AgentRun(config))
             {
-                run.Exporter("/api/HardwareEvents", new { events = new[] { Alarm("1", "Door Forced Open") } });
+                run.Start();
+                run.WaitForLog("Starting ProcessItsmEvents", 30);
+                run.StopPlatform();
+                run.Exporter("/api/HardwareEvents", new { events = Enumerable.Range(0, 1000).Select(i => Alarm(i.ToString(), "Door Forced Open")).ToArray() });
+                run.WaitForLog("Number of ITSM events to send: 1000", 60);
+                Thread.Sleep(5000);
 
-                run.WaitForLog("Ignored 1 ITSM event(s)", 30);
-                run.WaitForCache("SecurityEvents", 0, 10);
-                Assert.Empty(run.Messages(Itsm));
+                Assert.Equal(1, AgentRun.Count(run.Log, "Number of ITSM events to send: 1000"));
+                Assert.Equal(1000, run.Cached("SecurityEvents"));
                 run.Stop();
             }
         }

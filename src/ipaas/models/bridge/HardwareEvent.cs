@@ -24,8 +24,8 @@ namespace MelviLin.ipaas.models.bridge
             get
             {
                 // Each get parses props again, so edits to the returned dictionary are lost unless
-                // it is assigned back.
-                return JsonConvert.DeserializeObject<Dictionary<string, string>>(this.props);
+                // it is assigned back. An event without props has no details.
+                return JsonConvert.DeserializeObject<Dictionary<string, string>>(this.props ?? "{}");
             }
 
             set
