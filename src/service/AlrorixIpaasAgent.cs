@@ -351,7 +351,7 @@ namespace MelviLin.service
             if (broker != null) {
                 // This can run more than once on the same broker: once during recovery and again
                 // on stop.
-                broker.Destory();
+                broker.Destroy();
             }
             if (collectorCancellationTokenSource != null)
             {

@@ -46,7 +46,7 @@ namespace MelviLin.tasks
 
                 if(registeredTasks.ContainsKey(name))
                 {
-                    registeredTasks[name].Destory();
+                    registeredTasks[name].Destroy();
                     registeredTasks.Remove(name);
                 }
                 registeredTasks.Add(name, recurringTask); 
@@ -82,9 +82,9 @@ namespace MelviLin.tasks
             return recurringTask != null && recurringTask.isActive();
         }
 
-        public void Destory()
+        public void Destroy()
         {
-            recurringTask?.Destory();
+            recurringTask?.Destroy();
         }
 
         public static void DestroyAll()
@@ -94,7 +94,7 @@ namespace MelviLin.tasks
             {
                 foreach (var key in registeredTasks)
                 {
-                    key.Value.Destory();
+                    key.Value.Destroy();
                 }
                 registeredTasks.Clear();
             }

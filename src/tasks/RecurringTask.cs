@@ -9,7 +9,7 @@ using log4net;
 namespace MelviLin.tasks
 {
     /// <summary>
-    /// Runs the action once on Start and then on every tick, until Destory is called or the action
+    /// Runs the action once on Start and then on every tick, until Destroy is called or the action
     /// throws.
     /// </summary>
     public class RecurringTask
@@ -75,7 +75,7 @@ namespace MelviLin.tasks
             catch (Exception err)
             {
                 log.Error("Critical error on " + name + " task", err);
-                Destory();
+                Destroy();
             }
         }
 
@@ -84,7 +84,7 @@ namespace MelviLin.tasks
             return this.active;
         }
 
-        public void Destory()
+        public void Destroy()
         {
             // The token is cancelled before the timer stops, so ticks already in flight stop at
             // the check in Timer_Elapsed.

@@ -101,7 +101,7 @@ namespace MelviLin.workers
         /// Tears the broker down as Stop does: its loop ends and its tasks are destroyed. Safe to
         /// call more than once.
         /// </summary>
-        public void Destory()
+        public void Destroy()
         {
             Stop();
         }
