@@ -20,10 +20,10 @@ namespace MelviLin
         /// <summary>
         /// Typographic quotes that ClearSmartQuotes strips from every installer parameter value.
         /// </summary>
-        const string CODEPOINT1 = "\u2018";
-        const string CODEPOINT2 = "\u2019";
-        const string CODEPOINT3 = "\u201C";
-        const string CODEPOINT4 = "\u201D";
+        const string LEFT_SINGLE_QUOTE = "\u2018";
+        const string RIGHT_SINGLE_QUOTE = "\u2019";
+        const string LEFT_DOUBLE_QUOTE = "\u201C";
+        const string RIGHT_DOUBLE_QUOTE = "\u201D";
 
         /// <summary>
         /// Must match the ServiceName set in AlrorixIpaasAgent, or the existence check, stop and
@@ -107,7 +107,7 @@ namespace MelviLin
                 input = "";
             }
 
-            return input.Replace(CODEPOINT1, string.Empty).Replace(CODEPOINT2, string.Empty).Replace(CODEPOINT3, string.Empty).Replace(CODEPOINT4, string.Empty);
+            return input.Replace(LEFT_SINGLE_QUOTE, string.Empty).Replace(RIGHT_SINGLE_QUOTE, string.Empty).Replace(LEFT_DOUBLE_QUOTE, string.Empty).Replace(RIGHT_DOUBLE_QUOTE, string.Empty);
         }
 
         private void AddConfigurationFileDetails(string BASEURL, string APIKEY, string PACSCONNCTORSERVERNAME,
