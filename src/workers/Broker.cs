@@ -92,9 +92,9 @@ namespace MelviLin.workers
 
             // Raising the pool minimum to 10 (capped at the maximum) keeps the recurring tasks and
             // per-event sends from waiting on the pool's slow thread injection.
-            int x, y;
-            ThreadPool.GetMaxThreads(out x, out y);
-            ThreadPool.SetMinThreads(Math.Min(10, x), Math.Min(10, y));
+            int maxWorkerThreads, maxCompletionPortThreads;
+            ThreadPool.GetMaxThreads(out maxWorkerThreads, out maxCompletionPortThreads);
+            ThreadPool.SetMinThreads(Math.Min(10, maxWorkerThreads), Math.Min(10, maxCompletionPortThreads));
         }
 
         /// <summary>
