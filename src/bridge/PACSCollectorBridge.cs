@@ -20,7 +20,7 @@ namespace MelviLin.bridge
         private static String getReadersUri = "/api/Reader?includeAll=true";
         private static String getAccessEventsUri = "/api/AccessEvents";
         private static String getHardwareEventsUri = "/api/HardwareEvents";
-        private static String pacsConfig = "/api/PacsConfig";
+        private static String pacsConfigUri = "/api/PacsConfig";
         private static String heartbeatUri = "/api/Status";
 
         private RestClient client;
@@ -90,7 +90,7 @@ namespace MelviLin.bridge
 
         public PacsConfig GetConfig()
         {
-            RestRequest request = CreateRestRequest(pacsConfig, Method.GET);
+            RestRequest request = CreateRestRequest(pacsConfigUri, Method.GET);
 
             IRestResponse<PacsConfig> response = client.Execute<PacsConfig>(request);
 
@@ -115,7 +115,7 @@ namespace MelviLin.bridge
                 config.eventsIncluded = new List<string>();
             }
 
-            RestRequest request = CreateRestRequest(pacsConfig, Method.POST);
+            RestRequest request = CreateRestRequest(pacsConfigUri, Method.POST);
 
             var json = JsonConvert.SerializeObject(config);
             request.AddParameter("application/json", json, ParameterType.RequestBody);
