@@ -53,7 +53,7 @@ namespace MelviLin.api
                 // For local testing only
                 log.Warn("Running in mode that allows unsigned SSL certificates");
                 ServicePointManager.ServerCertificateValidationCallback +=
-                    (RemoteCertificateValidationCallback)((sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
+                    (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
             }
 
             client = new RestClient(baseUrl);
@@ -144,8 +144,7 @@ namespace MelviLin.api
             // because it needs the typed Execute call.
             request.AddHeader("Authentication", this.apiKey);
             request.AddHeader("Content-Type", "application/json");
-            var response = client.Execute(request);
-            return response;
+            return client.Execute(request);
         }
         
         /**
