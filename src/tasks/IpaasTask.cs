@@ -35,13 +35,13 @@ namespace MelviLin.tasks
         {
             log.Info("Starting " + name + "; interval: " + frequency + " seconds");
             // Each start gets a new token, so destroying this task cancels only its own ticks.
-            CancellationTokenSource token = new CancellationTokenSource();
+            CancellationTokenSource tokenSource = new CancellationTokenSource();
             lock(registerLock)
             {
                     recurringTask = new RecurringTask(name, () =>
                     {
                         ExecuteProcess(action);
-                    }, token, frequency);
+                    }, tokenSource, frequency);
 
 
                 if(registeredTasks.ContainsKey(name))
@@ -55,7 +55,7 @@ namespace MelviLin.tasks
                 Task.Factory.StartNew(() =>
                 {
                     recurringTask.Start();
-                }, token.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                }, tokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
             }
         }
 
@@ -92,9 +92,9 @@ namespace MelviLin.tasks
             // This affects tasks started by every instance, not just this one.
             lock (registerLock)
             {
-                foreach (var key in registeredTasks)
+                foreach (var entry in registeredTasks)
                 {
-                    key.Value.Destroy();
+                    entry.Value.Destroy();
                 }
                 registeredTasks.Clear();
             }

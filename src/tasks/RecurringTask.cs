@@ -17,18 +17,18 @@ namespace MelviLin.tasks
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private System.Timers.Timer timer;
         private Action action;
-        private CancellationTokenSource parentToken;
+        private CancellationTokenSource tokenSource;
         private string name = "";
         private bool active = true;
 
-        public RecurringTask(string name, Action action, CancellationTokenSource token, int frequencyInSeconds = 60)
+        public RecurringTask(string name, Action action, CancellationTokenSource tokenSource, int frequencyInSeconds = 60)
         {
             this.name = name;
             // Seconds are converted to milliseconds for the timer, so 60 gives 60000.
             this.timer = new System.Timers.Timer(frequencyInSeconds * 1000);
             // Hook up the Elapsed event for the timer. 
             timer.Elapsed += Timer_Elapsed;
-            parentToken = token;
+            this.tokenSource = tokenSource;
             this.action = action;
         }
 
@@ -59,7 +59,7 @@ namespace MelviLin.tasks
         {
             // Once the token is cancelled, a tick that was already queued stops here without
             // running the action.
-            parentToken.Token.ThrowIfCancellationRequested();
+            tokenSource.Token.ThrowIfCancellationRequested();
             // This function acts like a catch statement, it will catch all exceptions from action.
             log.Debug(name + " -> Execute Action Upon Timer Elapsed at " + DateTime.Now.ToString("h:mm:ss tt"));
             _exec();
@@ -88,7 +88,7 @@ namespace MelviLin.tasks
         {
             // The token is cancelled before the timer stops, so ticks already in flight stop at
             // the check in Timer_Elapsed.
-            parentToken.Cancel();
+            tokenSource.Cancel();
             timer.Stop();
             this.active = false;
         }
