@@ -127,10 +127,10 @@ namespace MelviLin.workers
         }
 
 
-        public void SetEnabled(bool b)
+        public void SetEnabled(bool enabled)
         {
-            log.Info("The PACSCollector is now " + (b ? "enabled" : "disabled"));
-            this.enabled = b;
+            log.Info("The PACSCollector is now " + (enabled ? "enabled" : "disabled"));
+            this.enabled = enabled;
         }
 
         public bool GetEnabled()
@@ -138,9 +138,9 @@ namespace MelviLin.workers
             return this.enabled;
         }
 
-        public void SetEnabledSecurityFeed(bool b)
+        public void SetEnabledSecurityFeed(bool enabledSecurityFeed)
         {
-            this.enabledSecurityFeed = b;
+            this.enabledSecurityFeed = enabledSecurityFeed;
         }
 
         public bool GetEnabledSecurityFeed()

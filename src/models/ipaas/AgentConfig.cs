@@ -64,15 +64,15 @@ namespace MelviLin.models.ipaas
         /// <summary>
         /// will do a hashcode on the parameter, but xor the values within it
         /// </summary>
-        /// <param name="l">list of strings</param>
+        /// <param name="values">list of strings</param>
         /// <returns></returns>
-        private int DeepHash(List<string> l) {
+        private int DeepHash(List<string> values) {
             int result = 0;
-            if (l == null) {
+            if (values == null) {
                 return result;
             }
-            foreach (string thing in l) {
-                result ^= thing.GetHashCode();
+            foreach (string value in values) {
+                result ^= value.GetHashCode();
                 // Shifting after each XOR makes the result depend on entry order, as the ordered
                 // comparison in Equals does.
                 result = (result << 7) | (result >> 25);
