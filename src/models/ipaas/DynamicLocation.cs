@@ -36,14 +36,14 @@ namespace MelviLin.models.ipaas
             this.direction = "INBOUND";
         }
 
-        public DynamicLocation(string source, AccessEvent AccessEvent) : this()
+        public DynamicLocation(string source, AccessEvent accessEvent) : this()
         {
             this.source = source;
-            this.badgeId = AccessEvent.badgeId;
+            this.badgeId = accessEvent.badgeId;
             // deviceId and panelId are not copied. Only readerId identifies the reader.
-            this.readerId = AccessEvent.readerId;
-            this.type = AccessEvent.type;
-            this.arrivalTime = AccessEvent.arrivalTime;
+            this.readerId = accessEvent.readerId;
+            this.type = accessEvent.type;
+            this.arrivalTime = accessEvent.arrivalTime;
         }
     }
 }

@@ -31,13 +31,13 @@ namespace MelviLin.models.ipaas
         /// systemName becomes the source address, the type prefix ("X" gives "X - Access") and each
         /// location's source. An empty list sends an empty batch.
         /// </summary>
-        public SafetyMessage(string systemName, List<AccessEvent> AccessEvents) : this()
+        public SafetyMessage(string systemName, List<AccessEvent> accessEvents) : this()
         {
             this.locations = new List<DynamicLocation>();
             this.header.sourceAddress = systemName;
             this.header.sourceSystemType = systemName + " - Access";
 
-            foreach (AccessEvent ev in AccessEvents)
+            foreach (AccessEvent ev in accessEvents)
             {
                 locations.Add(new DynamicLocation(systemName, ev));
             }
